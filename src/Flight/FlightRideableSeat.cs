@@ -16,7 +16,7 @@ public class FlightRideableSeat : EntityRideableSeat
     /// </summary>
     private readonly Matrixf bankTransform = new();
 
-    private readonly AnimationMetaData carryAnimation = new()
+    private readonly AnimationMetaData carryAnimation = new AnimationMetaData()
     {
         Code = "fsw-griffon-carried",
         Animation = "lie",

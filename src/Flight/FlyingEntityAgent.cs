@@ -1,4 +1,5 @@
 using LorriVel.Flight.Behavior;
+using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 
 namespace LorriVel.Flight;
