@@ -42,7 +42,7 @@ public class BehaviorPlantSapling : EntityBehavior
         }
     }
 
-    public void OnReceivedServerPacket(int packetid)
+    public override void OnReceivedServerPacket(int packetid, byte[] data, ref EnumHandling handled)
     {
         // Only packet 1515 plays the animation; TryPlant broadcasts that id after a successful
         // plant.

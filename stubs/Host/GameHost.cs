@@ -138,6 +138,12 @@ namespace GameStub
             return serverHandled;
         }
 
+        /// <summary>A player harvesting a corpse: its harvestable behaviour generates the drops.</summary>
+        public void Harvest(Player player, Entity corpse)
+        {
+            if (!corpse.Alive) corpse.GetBehavior<EntityBehaviorHarvestable>()?.GenerateDrops(player);
+        }
+
         /// <summary>Runs one tick: the server, then a client frame, then the sync of server entities to the client.</summary>
         public void Tick(float dt = 0.05f)
         {
