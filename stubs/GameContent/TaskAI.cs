@@ -28,7 +28,7 @@ namespace Vintagestory.API.Common
         public abstract bool ShouldExecute();
         public virtual void StartExecute() { }
         public virtual bool ContinueExecute(float dt) => true;
-        public virtual void FinishExecute(bool cancelled) { }
+        public virtual void FinishExecute(bool cancelled) => pathTraverser?.Stop();
         public virtual bool PreconditionsSatisfied() => true;
     }
 

@@ -138,6 +138,15 @@ namespace GameStub
             return serverHandled;
         }
 
+        /// <summary>A player's hit on an entity: the target takes the damage, then the player's DidAttack runs.</summary>
+        public bool Hit(Player player, Entity target, float damage)
+        {
+            var source = new DamageSource { Source = EnumDamageSource.Player, SourceEntity = player.Entity, Type = EnumDamageType.BluntAttack };
+            bool applied = target.ReceiveDamage(source, damage);
+            player.Entity.DidAttack(source, target as EntityAgent);
+            return applied;
+        }
+
         /// <summary>Runs one tick: the server, then a client frame, then the sync of server entities to the client.</summary>
         public void Tick(float dt = 0.05f)
         {
