@@ -138,6 +138,19 @@ namespace GameStub
             return serverHandled;
         }
 
+        /// <summary>A player's right-click with the held item on a block face: the item's OnHeldInteractStart on the client, then the server.</summary>
+        public EnumHandHandling InteractBlock(Player player, BlockPos pos, BlockFacing face)
+        {
+            var slot = player.InventoryManager.ActiveHotbarSlot;
+            var handling = EnumHandHandling.NotHandled;
+            if (slot.Empty) return handling;
+            if (player.HasClient && ClientEntity(player.Entity) is EntityPlayer clientPlayer)
+                slot.Itemstack.Collectible.OnHeldInteractStart(slot, clientPlayer, new BlockSelection { Position = pos.Copy(), Face = face }, null, true, ref handling);
+            var serverHandling = EnumHandHandling.NotHandled;
+            slot.Itemstack.Collectible.OnHeldInteractStart(slot, player.Entity, new BlockSelection { Position = pos.Copy(), Face = face }, null, true, ref serverHandling);
+            return serverHandling;
+        }
+
         /// <summary>Runs one tick: the server, then a client frame, then the sync of server entities to the client.</summary>
         public void Tick(float dt = 0.05f)
         {
