@@ -163,6 +163,49 @@ public class NestingTests
         Assert.Equal(new[] { "lorrivel:griffon-egg-1", "lorrivel:griffon-egg-2", "lorrivel:griffon-egg-3", "lorrivel:griffon-cub-tamed" }, seen);
     }
 
+    [Fact]
+    public void N6_ColdEggMakesNoProgressAndSaysItNeedsHeat()
+    {
+        using var host = new GameHost();
+        var egg = host.Spawn("lorrivel:griffon-egg-1", new Vec3d(0.5, 4, 0.5));
+        host.Clock.HoursPerSecond = 60;
+        host.RunSeconds(10);
+
+        Assert.True(egg.Alive);
+        Assert.Equal(0, egg.WatchedAttributes.GetDouble(EntityBehaviorFswEgg.ProgressKey));
+        Assert.Contains("Needs heat to hatch", egg.GetInfoText());
+    }
+
+    [Fact]
+    public void N6_RightClickGivesTheEggItemWithItsProgress()
+    {
+        using var host = new GameHost();
+        var player = host.JoinPlayer("uid-lorri", "Lorri");
+        Place(host, "game:firepit-lit", new BlockPos(2, 4, 0));
+        var egg = host.Spawn("lorrivel:griffon-egg-2", new Vec3d(0.5, 4, 0.5));
+        host.Clock.HoursPerSecond = 10;
+        host.RunSeconds(2);
+
+        Assert.Equal(EnumHandling.PreventDefault, host.Interact(player, egg));
+
+        Assert.False(egg.Alive);
+        var stack = player.InventoryManager.ActiveHotbarSlot.Itemstack;
+        Assert.Equal("lorrivel:creature-griffon-egg", stack.Collectible.Code.ToString());
+        Assert.InRange(stack.Attributes.GetDouble(EntityBehaviorFswEgg.ProgressKey), 96 + 9, 96 + 20.1);
+    }
+
+    [Fact]
+    public void N6_AHitBreaksTheEgg()
+    {
+        using var host = new GameHost();
+        var egg = host.Spawn("lorrivel:griffon-egg-1", new Vec3d(0.5, 4, 0.5));
+
+        Assert.False(egg.ReceiveDamage(new DamageSource(), 1));
+
+        Assert.False(egg.Alive);
+        Assert.Single(All(host, "lorrivel:griffon-egg-broken"));
+    }
+
     [Theory]
     [InlineData(EnumGameMode.Survival, 0)]
     [InlineData(EnumGameMode.Creative, 1)]
