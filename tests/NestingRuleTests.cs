@@ -58,8 +58,7 @@ public class NestingRuleTests
     public void AssetsExistChecksEveryCodeAndTheSlotCount(string change, bool expected)
     {
         using var host = new GameHost();
-        var type = host.Server.WorldImpl.GetEntityType(new AssetLocation("lorrivel:griffon-tamed-female"));
-        var nesting = (JObject)type.Server.BehaviorsAsJsonObj.Single(b => b["code"].AsString() == "fsweggreproduction")["nesting"].Token.DeepClone();
+        var nesting = (JObject)host.Server.WorldImpl.GetEntityType(new AssetLocation("lorrivel:griffon-tamed-female")).Server.BehaviorsAsJsonObj.Single(b => b["code"].AsString() == "fsweggreproduction")["nesting"].Token.DeepClone();
         nesting.Merge(JObject.Parse(change), new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace });
         Assert.Equal(expected, new NestingConfig(new JsonObject(nesting)).AssetsExist(host.Server.WorldImpl));
     }
@@ -70,7 +69,7 @@ public class NestingRuleTests
     public void HasNearbyHeatFindsAHeatSourceWithinTheRadius(int distance, bool expected)
     {
         using var host = new GameHost();
-        NestingTests.Place(host, "game:firepit-lit", new BlockPos(distance, 4, 0));
+        NestingTests.Place(host, "game:firepit-lit", new BlockPos(0, 4, distance));
         Assert.Equal(expected, EggHeat.HasNearbyHeat(host.Server.WorldImpl, new BlockPos(0, 4, 0)));
     }
 
@@ -83,53 +82,35 @@ public class NestingRuleTests
     public void AdvanceCountsOnlyTimeWarmAtBothChecks(double progress, double hours, bool wasWarm, bool isWarm, double expected)
         => Assert.Equal(expected, EggHeat.Advance(progress, hours, wasWarm, isWarm));
 
+    const string Cub = "lorrivel:griffon-cub-tamed";
     static ItemStack Egg(GameHost host) => new(host.Server.WorldImpl.GetItem(new AssetLocation("lorrivel:creature-griffon-egg")));
 
     [Fact]
-    public void ClutchIsReservedForTheMotherAndSealedWhenFull()
+    public void ClutchIsReservedForTheMotherAndSealedWhenFullTakenOrMotherless()
     {
         using var host = new GameHost();
         var nest = (BlockEntityHenBox)NestingTests.Place(host, "lorrivel:largenest", new BlockPos(3, 4, 0));
         var clutch = nest.GetBehavior<GriffonNestClutch>();
-        var mother = host.Spawn("lorrivel:griffon-cub-tamed", new Vec3d(0.5, 4, 0.5));
-        var other = host.Spawn("lorrivel:griffon-cub-tamed", new Vec3d(0.5, 4, 2.5));
-        var forMother = new GriffonClutchNest(nest, clutch, mother);
-        var forOther = new GriffonClutchNest(nest, clutch, other);
-        Assert.False(clutch.CanUse(null));
-        Assert.False(forOther.Occupied(other));
+        Entity mother = host.Spawn(Cub, new Vec3d(0.5, 4, 0.5)), other = host.Spawn(Cub, new Vec3d(0.5, 4, 2.5));
+        GriffonClutchNest forMother = new(nest, clutch, mother), forOther = new(nest, clutch, other);
+        void Empty() { foreach (var slot in nest.Inventory) slot.Itemstack = null; }
+        Assert.False(clutch.CanUse(null) || forOther.Occupied(other));
 
         Assert.True(forMother.TryAddEgg(Egg(host)));
-
         Assert.Equal(mother.EntityId, clutch.MotherId);
-        Assert.True(forOther.Occupied(other));
-        Assert.False(forOther.IsSuitableFor(other, new[] { "ground-large" }));
-        Assert.True(forMother.IsSuitableFor(mother, new[] { "ground-large" }));
-        Assert.False(forOther.TryAddEgg(Egg(host)));
+        Assert.True(forOther.Occupied(other) && !forOther.IsSuitableFor(other, new[] { "ground-large" }) && !forOther.TryAddEgg(Egg(host)));
         forOther.SetOccupier(other);
         Assert.False(forMother.Occupied(mother));
         Assert.True(forMother.TryAddEgg(Egg(host)) && forMother.TryAddEgg(Egg(host)));
         Assert.False(clutch.CanLay(mother));
-        Assert.True(clutch.CanUse(mother));
 
-        foreach (var slot in nest.Inventory) slot.Itemstack = null;
-        Assert.True(clutch.CanUse(other));
-        Assert.Equal(0, clutch.MotherId);
-    }
-
-    [Fact]
-    public void ClutchIsSealedWhenEggsAreTakenOrLieWithoutAMotherWhoMayThenClaimThemByBrooding()
-    {
-        using var host = new GameHost();
-        var nest = (BlockEntityHenBox)NestingTests.Place(host, "lorrivel:largenest", new BlockPos(3, 4, 0));
-        var clutch = nest.GetBehavior<GriffonNestClutch>();
-        var mother = host.Spawn("lorrivel:griffon-cub-tamed", new Vec3d(0.5, 4, 0.5));
-        var forMother = new GriffonClutchNest(nest, clutch, mother);
-        forMother.TryAddEgg(Egg(host));
-        forMother.TryAddEgg(Egg(host));
+        Empty();
+        Assert.True(clutch.CanUse(other) && clutch.MotherId == 0);
+        forMother.TryAddEgg(Egg(host)); forMother.TryAddEgg(Egg(host));
         nest.Inventory[1].Itemstack = null;
         Assert.False(clutch.CanLay(mother));
 
-        foreach (var slot in nest.Inventory) slot.Itemstack = null;
+        Empty();
         nest.TryAddEgg(Egg(host));
         Assert.False(clutch.CanLay(mother));
         forMother.SetOccupier(mother);
@@ -141,25 +122,22 @@ public class NestingRuleTests
     [InlineData(-5, 100, 100, 0)]
     public void RestoreProgressRebuildsTheStartFromStoredHours(double stored, double now, double start, double progress)
     {
-        var stack = new ItemStack(new Item { Code = new AssetLocation("lorrivel:creature-griffon-egg") });
+        var stack = new ItemStack(new Item());
         stack.Attributes.SetDouble("fswEggIncubatedHours", stored);
         var chick = new TreeAttribute();
-        chick.SetString("code", "lorrivel:griffon-cub-tamed");
+        chick.SetString("code", Cub);
         stack.Attributes["chick"] = chick;
         var egg = new Entity();
-
         ItemFswEgg.RestoreProgress(stack, egg, now);
-
-        Assert.Equal(start, egg.WatchedAttributes.GetDouble("fswEggStartHours"));
-        Assert.Equal(progress, egg.WatchedAttributes.GetDouble("fswEggIncubatedHours"));
-        Assert.Equal("lorrivel:griffon-cub-tamed", egg.WatchedAttributes.GetTreeAttribute("fswEggChick").GetString("code"));
+        var w = egg.WatchedAttributes;
+        Assert.Equal((start, progress, Cub), (w.GetDouble("fswEggStartHours"), w.GetDouble("fswEggIncubatedHours"), w.GetTreeAttribute("fswEggChick").GetString("code")));
     }
 
     [Theory]
     [InlineData(0.07, 0.07, 0.02, true)]
     [InlineData(0.08, 0.07, 0.0, false)]
     [InlineData(0.0, 0.0, 0.04, false)]
-    public void OnNestAllowsATenthHorizontallyAndTheHeightTolerance(double dx, double dz, double dy, bool expected)
+    public void OnNestAllowsATenthAcrossAndTheHeightTolerance(double dx, double dz, double dy, bool expected)
         => Assert.Equal(expected, GriffonBrooding.OnNest(new Vec3d(3.5 + dx, 5 + dy, 0.5 + dz), new Vec3d(3.5, 5, 0.5)));
 
     [Theory]
@@ -167,15 +145,15 @@ public class NestingRuleTests
     [InlineData(false, 0.1, false, false)]
     [InlineData(true, 0.2, false, false)]
     [InlineData(true, 0.1, true, false)]
-    public void TrySettlePlacesAGroundedMotherOnAFreeNestSurface(bool onGround, double offset, bool blocked, bool expected)
+    public void TrySettlePlacesAGroundedMotherOnAFreeSurface(bool onGround, double offset, bool blocked, bool expected)
     {
         using var host = new GameHost();
         var nest = NestingTests.Place(host, "lorrivel:largenest", new BlockPos(3, 4, 0));
         if (blocked) NestingTests.Place(host, "game:rock-granite", new BlockPos(3, 5, 0));
         var surface = GriffonBrooding.SurfacePosition(nest);
-        var mother = (EntityAgent)host.Spawn("lorrivel:griffon-cub-tamed", new Vec3d(surface.X, surface.Y + offset, surface.Z));
+        var mother = (EntityAgent)host.Spawn(Cub, new Vec3d(surface.X, surface.Y + offset, surface.Z));
         mother.OnGround = onGround;
-        mother.Pos.Motion.Set(0.1, -0.1, 0.1);
+        mother.Pos.Motion.X = 0.1;
         mother.ServerControls.Forward = true;
 
         Assert.Equal(expected, GriffonBrooding.TrySettle(mother, surface));

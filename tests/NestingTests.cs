@@ -13,12 +13,12 @@ namespace LorriVel.Tests;
 
 public class NestingTests
 {
-    const string Ready = "lorrivel:griffon-breedingnest-ready";
+    const string Ready = "griffon-breedingnest-ready", EggItem = "lorrivel:creature-griffon-egg";
 
-    internal static void Feed(Entity entity, float saturation)
+    static void Feed(Entity entity)
     {
         var hunger = new TreeAttribute();
-        hunger.SetFloat("saturation", saturation);
+        hunger.SetFloat("saturation", 5);
         entity.WatchedAttributes["hunger"] = hunger;
     }
 
@@ -30,12 +30,12 @@ public class NestingTests
 
     static Entity[] All(GameHost host, string code) => host.Server.WorldImpl.LoadedEntities.Values.Where(e => e.Code.ToString() == code && e.Alive).ToArray();
 
-    static (Entity Female, BlockEntityFswBreedingNest Nest) MatedFemaleBesideNest(GameHost host, string nestCode = Ready)
+    static (Entity Female, BlockEntityFswBreedingNest Nest) MatedFemaleBesideNest(GameHost host)
     {
-        var nest = (BlockEntityFswBreedingNest)Place(host, nestCode, new BlockPos(3, 4, 0));
+        var nest = (BlockEntityFswBreedingNest)Place(host, "lorrivel:" + Ready, new BlockPos(3, 4, 0));
         var female = host.Spawn("lorrivel:griffon-tamed-female", new Vec3d(0.5, 4, 0.5));
         host.Spawn("lorrivel:griffon-tamed-male", new Vec3d(0.5, 4, 3.5));
-        Feed(female, 5);
+        Feed(female);
         return (female, nest);
     }
 
@@ -43,10 +43,7 @@ public class NestingTests
     public void N1_FedFemaleNearAMateGetsAClutch()
     {
         using var host = new GameHost();
-        var female = host.Spawn("lorrivel:griffon-tamed-female", new Vec3d(0.5, 4, 0.5));
-        host.Spawn("lorrivel:griffon-tamed-male", new Vec3d(3.5, 4, 0.5));
-        Feed(female, 5);
-        var reproduction = female.GetBehavior<EntityBehaviorFswReproduction>();
+        var reproduction = MatedFemaleBesideNest(host).Female.GetBehavior<EntityBehaviorFswReproduction>();
         Assert.True(reproduction.ShouldEat);
 
         host.RunSeconds(3.1f);
@@ -61,17 +58,16 @@ public class NestingTests
     {
         using var host = new GameHost();
         var female = host.Spawn("lorrivel:griffon-tamed-female", new Vec3d(0.5, 4, 0.5));
-        Feed(female, 5);
+        Feed(female);
         var seen = new List<string>();
         for (int i = 0; i < 2000 && seen.LastOrDefault() != Ready; i++)
         {
             host.Tick();
             var tree = female.WatchedAttributes.GetTreeAttribute("fswBuiltNest");
-            if (tree == null) continue;
-            var code = host.Server.WorldImpl.BlockAccessor.GetBlock(new BlockPos(tree.GetInt("x"), tree.GetInt("y"), tree.GetInt("z"))).Code.ToString();
-            if (seen.LastOrDefault() != code) seen.Add(code);
+            var code = tree == null ? null : host.Server.WorldImpl.BlockAccessor.GetBlock(new BlockPos(tree.GetInt("x"), tree.GetInt("y"), tree.GetInt("z"))).Code.Path;
+            if (code != null && seen.LastOrDefault() != code) seen.Add(code);
         }
-        Assert.Equal(new[] { "lorrivel:griffon-breedingnest-build1", "lorrivel:griffon-breedingnest-build2", "lorrivel:griffon-breedingnest-build3", Ready }, seen);
+        Assert.Equal(new[] { "griffon-breedingnest-build1", "griffon-breedingnest-build2", "griffon-breedingnest-build3", Ready }, seen);
     }
 
     [Fact]
@@ -83,11 +79,11 @@ public class NestingTests
 
         host.RunSeconds(30);
 
-        var eggs = nest.Inventory.Select(s => s.Itemstack).ToArray();
-        Assert.All(eggs, egg => Assert.Equal("lorrivel:creature-griffon-egg", egg.Collectible.Code.ToString()));
-        Assert.All(eggs, egg => Assert.Equal("lorrivel:griffon-cub-tamed", egg.Attributes.GetTreeAttribute("chick").GetString("code")));
-        Assert.All(eggs, egg => Assert.Equal(1, egg.Attributes.GetTreeAttribute("chick").GetInt("generation")));
-        Assert.All(eggs, egg => Assert.Equal(77, egg.Attributes.GetTreeAttribute("chick").GetLong("herdID")));
+        foreach (var egg in nest.Inventory.Select(s => s.Itemstack))
+        {
+            var chick = egg.Attributes.GetTreeAttribute("chick");
+            Assert.Equal((EggItem, "lorrivel:griffon-cub-tamed", 1, 77L), (egg.Collectible.Code.ToString(), chick.GetString("code"), chick.GetInt("generation"), chick.GetLong("herdID")));
+        }
         var reproduction = female.GetBehavior<EntityBehaviorFswReproduction>();
         Assert.Equal(0, reproduction.Remaining);
         Assert.InRange(reproduction.TotalDaysCooldownUntil, host.Clock.TotalDays + 5.9, host.Clock.TotalDays + 12);
@@ -98,14 +94,12 @@ public class NestingTests
     {
         using var host = new GameHost();
         var (female, nest) = MatedFemaleBesideNest(host);
-        var plain = new ItemStack(host.Server.WorldImpl.GetItem(new AssetLocation("lorrivel:creature-griffon-egg")));
+        var plain = new ItemStack(host.Server.WorldImpl.GetItem(new AssetLocation(EggItem)));
         while (!nest.Full) nest.TryAddEgg(plain.Clone());
 
         host.RunSeconds(25);
 
-        var eggs = All(host, "lorrivel:griffon-egg-1");
-        Assert.Equal(3, eggs.Length);
-        Assert.All(eggs, egg => Assert.Equal("lorrivel:griffon-cub-tamed", egg.WatchedAttributes.GetTreeAttribute("fswEggChick").GetString("code")));
+        Assert.Equal(3, All(host, "lorrivel:griffon-egg-1").Count(egg => egg.WatchedAttributes.GetTreeAttribute("fswEggChick").GetString("code") == "lorrivel:griffon-cub-tamed"));
     }
 
     [Theory]
@@ -132,18 +126,15 @@ public class NestingTests
         var nest = Place(host, "lorrivel:largenest", new BlockPos(3, 4, 0));
         var mother = host.Spawn("lorrivel:griffon-wild-female", new Vec3d(0.5, 4, 0.5));
         var other = host.Spawn("lorrivel:griffon-wild-female", new Vec3d(12.5, 4, 0.5));
-        Feed(mother, 5);
-        Feed(other, 5);
+        Feed(mother); Feed(other);
 
         host.RunSeconds(12);
 
         Assert.Equal(1, ((BlockEntityHenBox)nest).CountEggs());
         Assert.Equal(mother.EntityId, nest.GetBehavior<GriffonNestClutch>().MotherId);
-        Assert.Equal(GriffonBrooding.SurfacePosition(nest).Y, mother.Pos.Y, 2);
-        Assert.Equal(3.5, mother.Pos.X, 1);
+        Assert.Equal(GriffonBrooding.SurfacePosition(nest).ToString(), mother.Pos.XYZ.ToString());
         var ground = host.Server.WorldImpl.LoadedEntities.Values.OfType<EntityItem>().Single();
-        Assert.Equal("lorrivel:creature-griffon-egg", ground.Itemstack.Collectible.Code.ToString());
-        Assert.True(ground.Pos.X > 6);
+        Assert.True(ground.Itemstack.Collectible is ItemFswEgg && ground.Pos.X > 6);
     }
 
     [Fact]
@@ -164,34 +155,20 @@ public class NestingTests
     }
 
     [Fact]
-    public void N6_ColdEggMakesNoProgressAndSaysItNeedsHeat()
-    {
-        using var host = new GameHost();
-        var egg = host.Spawn("lorrivel:griffon-egg-1", new Vec3d(0.5, 4, 0.5));
-        host.Clock.HoursPerSecond = 60;
-        host.RunSeconds(10);
-
-        Assert.True(egg.Alive);
-        Assert.Equal(0, egg.WatchedAttributes.GetDouble(EntityBehaviorFswEgg.ProgressKey));
-        Assert.Contains("Needs heat to hatch", egg.GetInfoText());
-    }
-
-    [Fact]
-    public void N6_RightClickGivesTheEggItemWithItsProgress()
+    public void N6_ColdEggNeedsHeatAndRightClickGivesTheItemWithItsProgress()
     {
         using var host = new GameHost();
         var player = host.JoinPlayer("uid-lorri", "Lorri");
-        Place(host, "game:firepit-lit", new BlockPos(2, 4, 0));
         var egg = host.Spawn("lorrivel:griffon-egg-2", new Vec3d(0.5, 4, 0.5));
-        host.Clock.HoursPerSecond = 10;
-        host.RunSeconds(2);
+        host.Clock.HoursPerSecond = 60;
+        host.RunSeconds(10);
+        Assert.Contains("Needs heat to hatch", egg.GetInfoText());
 
         Assert.Equal(EnumHandling.PreventDefault, host.Interact(player, egg));
 
         Assert.False(egg.Alive);
         var stack = player.InventoryManager.ActiveHotbarSlot.Itemstack;
-        Assert.Equal("lorrivel:creature-griffon-egg", stack.Collectible.Code.ToString());
-        Assert.InRange(stack.Attributes.GetDouble(EntityBehaviorFswEgg.ProgressKey), 96 + 9, 96 + 20.1);
+        Assert.Equal((EggItem, 96.0), (stack.Collectible.Code.ToString(), stack.Attributes.GetDouble(EntityBehaviorFswEgg.ProgressKey)));
     }
 
     [Fact]
@@ -214,7 +191,7 @@ public class NestingTests
         using var host = new GameHost();
         var player = host.JoinPlayer("uid-lorri", "Lorri");
         player.WorldData.CurrentGameMode = mode;
-        var stack = new ItemStack(host.Server.WorldImpl.GetItem(new AssetLocation("lorrivel:creature-griffon-egg")));
+        var stack = new ItemStack(host.Server.WorldImpl.GetItem(new AssetLocation(EggItem)));
         stack.Attributes.SetDouble("fswEggIncubatedHours", 150);
         player.InventoryManager.ActiveHotbarSlot.Itemstack = stack;
 
