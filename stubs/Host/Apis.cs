@@ -98,6 +98,12 @@ namespace GameStub
             if (target.handlers.TryGetValue(typeof(T), out var handler)) ((NetworkClientMessageHandler<T>)handler)(target.LocalPlayer(), copy);
         }
 
+        /// <summary>A packet from the client of a player who plays elsewhere reaches this server channel's handler.</summary>
+        public void ReceiveFrom<T>(IServerPlayer fromPlayer, T message)
+        {
+            if (handlers.TryGetValue(typeof(T), out var handler)) ((NetworkClientMessageHandler<T>)handler)(fromPlayer, message);
+        }
+
         internal Func<IServerPlayer> LocalPlayerSource;
         IServerPlayer LocalPlayer() => LocalPlayerSource?.Invoke();
     }

@@ -250,10 +250,10 @@ namespace GameStub
             }
         }
 
-        /// <summary>Passengers ride along; motion moves the entity; gravity pulls it to the first solid block.</summary>
+        /// <summary>Passengers ride along until they sneak off; motion moves the entity; gravity pulls it to the first solid block.</summary>
         void Physics(Entity entity, float dt)
         {
-            if (entity is EntityAgent { MountedOn: { } seat })
+            if (entity is EntityAgent { MountedOn: { } seat } agent && !(agent.Controls.Sneak && agent.TryUnmount()))
             {
                 entity.Pos.SetPos(seat.Entity.Pos.X, seat.Entity.Pos.Y + 1, seat.Entity.Pos.Z);
                 entity.OnGround = false;

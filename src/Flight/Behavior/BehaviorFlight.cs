@@ -32,6 +32,9 @@ public class BehaviorFlight : EntityBehavior
 
     public bool IsFlying => entity.WatchedAttributes.GetBool(FlyingKey);
 
+    /// <summary>Doubles the flight speed while set.</summary>
+    public bool Sprinting { get; set; }
+
     public void SetFlying(bool flying)
     {
         // Take-off is refused while the entity holds the ground for nesting.
@@ -66,7 +69,7 @@ public class BehaviorFlight : EntityBehavior
         double dx = flightTarget.X - entity.Pos.X, dy = flightTarget.Y - entity.Pos.Y, dz = flightTarget.Z - entity.Pos.Z;
         double distance = System.Math.Sqrt(dx * dx + dy * dy + dz * dz);
         if (distance < 0.01) return;
-        double step = System.Math.Min(distance, flySpeed * deltaTime);
+        double step = System.Math.Min(distance, flySpeed * (Sprinting ? 2 : 1) * deltaTime);
         entity.Pos.X += dx / distance * step;
         entity.Pos.Y += dy / distance * step;
         entity.Pos.Z += dz / distance * step;
