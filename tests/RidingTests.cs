@@ -16,6 +16,13 @@ namespace LorriVel.Tests;
 
 static class Riding
 {
+    public static GameHost Host(out Player rider)
+    {
+        var host = new GameHost();
+        rider = host.JoinPlayer("uid-lorri", "Lorri");
+        return host;
+    }
+
     /// <summary>The player claims the companion, then mounts it from the driver's selection box.</summary>
     public static Entity Ride(GameHost host, Player rider, string code)
     {
@@ -55,8 +62,7 @@ public class RidingTests
     [InlineData("tame-ostrich-female", 8f)]
     public void M1_DriverPressesFAndTheCreatureAheadIsHitAfter330Ms(string code, float damage)
     {
-        using var host = new GameHost();
-        var rider = host.JoinPlayer("uid-lorri", "Lorri");
+        using var host = Riding.Host(out var rider);
         var mount = Riding.Ride(host, rider, code);
         var pig = Riding.Creature(host, mount.Pos.XYZ.Add(0, 0, 3));
 
@@ -70,8 +76,7 @@ public class RidingTests
     [Fact]
     public void M2_RCarriesTheCreatureAheadAtTheMouthAndRAgainReleasesIt()
     {
-        using var host = new GameHost();
-        var rider = host.JoinPlayer("uid-lorri", "Lorri");
+        using var host = Riding.Host(out var rider);
         var griffon = Riding.Ride(host, rider, "griffon-tamed-female");
         var pig = Riding.Creature(host, griffon.Pos.XYZ.Add(0, 0, 2.5));
 
@@ -136,8 +141,7 @@ public class RidingTests
     [Fact]
     public void M5_RidingOnesOwnMountHidesItFromTheInfoPanelButNotOthers()
     {
-        using var host = new GameHost();
-        var rider = host.JoinPlayer("uid-lorri", "Lorri");
+        using var host = Riding.Host(out var rider);
         var griffon = Riding.Ride(host, rider, "griffon-tamed-male");
         var pig = Riding.Creature(host, new Vec3d(4.5, 4, 4.5));
         Assert.False(host.InfoPanelShown);
@@ -150,8 +154,7 @@ public class RidingTests
     [Fact]
     public void M6_ABankAnimationRollsTheRidersRenderTransform()
     {
-        using var host = new GameHost();
-        var rider = host.JoinPlayer("uid-lorri", "Lorri");
+        using var host = Riding.Host(out var rider);
         var griffon = host.ClientEntity(Riding.Ride(host, rider, "griffon-tamed-male"));
         var seat = griffon.GetBehavior<DirewolfRideable>().Seats[0];
         griffon.AnimManager.Animator.GetAttachmentPointPose("RiderAP").AnimModelMatrix = new Matrixf().RotateX(0.4f).Values;
@@ -165,13 +168,17 @@ public class RidingTests
     }
 
     [Fact]
-    public void F1_DriverAscendsSprintsAndDescendsOnAGriffon()
+    public void F1_OnlyTheDriverAscendsSprintsAndDescendsOnAGriffon()
     {
-        using var host = new GameHost();
-        var rider = host.JoinPlayer("uid-lorri", "Lorri");
+        using var host = Riding.Host(out var rider);
+        var other = host.JoinPlayer("uid-vel", "Vel", withClient: false);
         var griffon = Riding.Ride(host, rider, "griffon-tamed-male");
         var flight = griffon.GetBehavior<BehaviorFlight>();
         double ground = griffon.Pos.Y;
+        host.Server.NetworkImpl.GetChannel("lorrivel-mountedflight").ReceiveFrom(other,
+            new FlightInputPacket { EntityId = griffon.EntityId, Action = EnumFlightInputAction.Ascend, Active = true });
+        host.Tick();
+        Assert.False(flight.IsFlying);
 
         Riding.Press(host, GlKeys.Space, 0.5f);
         double climbed = griffon.Pos.Y - ground;
@@ -195,8 +202,7 @@ public class RidingTests
     [Fact]
     public void F2_AFlyingCompanionFollowsItsOwnerByFlightAndStayLandsIt()
     {
-        using var host = new GameHost();
-        var owner = host.JoinPlayer("uid-lorri", "Lorri");
+        using var host = Riding.Host(out var owner);
         var griffon = Riding.Ride(host, owner, "griffon-tamed-male");
         var flight = griffon.GetBehavior<BehaviorFlight>();
         Riding.Press(host, GlKeys.Space, 0.5f);
