@@ -200,7 +200,7 @@ public class RidingTests
     }
 
     [Fact]
-    public void F2_AFlyingCompanionFollowsItsOwnerByFlightAndStayLandsIt()
+    public void F2_AFlyingCompanionFollowsAndAssistsByFlightAndStayLandsIt()
     {
         using var host = Riding.Host(out var owner);
         var griffon = Riding.Ride(host, owner, "griffon-tamed-male");
@@ -214,6 +214,12 @@ public class RidingTests
         host.RunSeconds(2);
         Assert.True(flight.IsFlying);
         Assert.InRange(Math.Sqrt(griffon.Pos.XYZ.HorizontalSquareDistanceTo(12.5, 3.5)), 3, 3.6);
+
+        var pig = Riding.Creature(host, new Vec3d(12.5, 4, 12.5));
+        foreach (byte command in new byte[] { 2, 12 }) host.Client.NetworkImpl.SendEntityPacket(griffon.EntityId, 8610, new[] { command });
+        host.RunSeconds(2);
+        Assert.True(flight.IsFlying);
+        Assert.True(Riding.Health(pig) < 20);
 
         host.Client.NetworkImpl.SendEntityPacket(griffon.EntityId, 8610, new byte[] { 1 });
         host.RunSeconds(1);
