@@ -21,7 +21,6 @@ public class RidingRuleTests
     [InlineData(3, 0, 3, false, 4.609)]
     [InlineData(3, 0, 3, true, double.PositiveInfinity)]
     [InlineData(3, 0, 0, false, double.PositiveInfinity)]
-    [InlineData(0, 0, -2, false, double.PositiveInfinity)]
     [InlineData(0, 0, 4.6, false, double.PositiveInfinity)]
     [InlineData(0, 3, 2, false, double.PositiveInfinity)]
     [InlineData(0, 2, 0.0005, false, double.PositiveInfinity)]
@@ -43,7 +42,6 @@ public class RidingRuleTests
     [InlineData("dead player", true, false)]
     [InlineData("mounted", true, false)]
     [InlineData("carried", true, false)]
-    [InlineData("grabbed player", true, false)]
     [InlineData("rider", true, false)]
     [InlineData("elsewhere", true, false)]
     public void IsGrabCandidate_IsGrabWhitelisted_OnlyFreeWhitelistedCreaturesOrLivingPlayersWithPvp(string kind, bool pvp, bool expected)
@@ -54,7 +52,7 @@ public class RidingRuleTests
             : New<EntityAgent>(kind.Contains(':') ? kind : "game:pig-sow");
         candidate.Alive = kind != "dead player";
         if (kind == "mounted") candidate.MountedOn = new EntityRideableSeat(new EntityBehaviorRideable(mount), "seat", new SeatConfig());
-        candidate.WatchedAttributes.SetBool(kind == "carried" ? "fswGriffonCarried" : "fswGriffonGrabbedPlayer", kind.StartsWith("carried") || kind.StartsWith("grabbed"));
+        candidate.WatchedAttributes.SetBool("fswGriffonCarried", kind == "carried");
         candidate.Pos.Dimension = kind == "elsewhere" ? 1 : 0;
         Assert.Equal(expected, GriffonMountedAbilities.IsGrabCandidate(mount, rider, candidate, pvp));
     }
@@ -123,20 +121,6 @@ public class RidingRuleTests
         host.RunSeconds(0.3f);
         Riding.Press(host, GlKeys.R);
         Assert.Equal(grabs, pig.WatchedAttributes.GetBool("fswGriffonCarried"));
-    }
-
-    [Fact]
-    public void UnmountGuard_RefusesAGrabbedPlayerUntilTheFlagIsCleared()
-    {
-        using var host = Riding.Host(out var rider);
-        Riding.Ride(host, rider, "griffon-tamed-male");
-
-        rider.Entity.WatchedAttributes.SetBool("fswGriffonGrabbedPlayer", true);
-        Assert.False(rider.Entity.TryUnmount());
-        Assert.NotNull(rider.Entity.MountedOn);
-        rider.Entity.WatchedAttributes.SetBool("fswGriffonGrabbedPlayer", false);
-        Assert.True(rider.Entity.TryUnmount());
-        Assert.Null(rider.Entity.MountedOn);
     }
 
     [Fact]

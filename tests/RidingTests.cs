@@ -23,7 +23,6 @@ static class Riding
         return host;
     }
 
-    /// <summary>The player claims the companion, then mounts it from the driver's selection box.</summary>
     public static Entity Ride(GameHost host, Player rider, string code)
     {
         var mount = host.Spawn("lorrivel:" + code, new Vec3d(rider.Entity.Pos.X, 4, rider.Entity.Pos.Z + 3));
