@@ -325,5 +325,8 @@ public class CompanionDialogTests
         host.Server.WorldImpl.SpawnEntity(named);
         host.Sync();
         Assert.Equal("Dash", host.ClientEntity(named).GetName());
+
+        var cub = host.Spawn("lorrivel:griffon-cub-tamed", Beside);
+        Assert.Equal($"Tamed Griffon Cub ({cub.WatchedAttributes.GetString("fswGriffonGender")})", host.ClientEntity(cub).GetName());
     }
 }

@@ -20,7 +20,6 @@ public class GriffonGrowthTests
         Command(host, cub, 1);
         Command(host, cub, 13);
         Command(host, cub, new byte[] { 40 }.Concat(Encoding.UTF8.GetBytes("Pip")).ToArray());
-        cub.WatchedAttributes.SetInt(BehaviorGriffonMarkings.EyeKey, 4);
         host.Clock.HoursPerSecond = 100;
 
         host.RunSeconds(1);
@@ -30,7 +29,8 @@ public class GriffonGrowthTests
         Assert.Equal(("uid-lorri", "Lorri", "uid-lorri"), (attributes.GetString("fswCompanionOwnerUid"), attributes.GetString("fswCompanionOwnerName"), attributes.GetTreeAttribute("ownedby").GetString("uid")));
         Assert.Equal((1, 3), (attributes.GetInt("fswCompanionMoveMode"), attributes.GetInt("fswCompanionStance")));
         Assert.Equal("Pip", young.GetName());
-        Assert.Equal(4, attributes.GetInt(BehaviorGriffonMarkings.EyeKey));
+        Assert.All(new[] { BehaviorGriffonMarkings.WingKey, BehaviorGriffonMarkings.SpotsKey, BehaviorGriffonMarkings.EyeKey },
+            key => Assert.Equal(cub.WatchedAttributes[key].ToString(), attributes[key].ToString()));
         Assert.Null(host.Server.WorldImpl.GetEntityById(cub.EntityId));
         Assert.DoesNotContain(owner.Messages, m => m.Contains("has died"));
         Assert.Empty(host.Server.Mods.GetModSystem<WorldMapManager>().MapLayers.OfType<WaypointMapLayer>().Single().Waypoints);

@@ -225,4 +225,24 @@ public class RidingTests
         Assert.False(flight.IsFlying);
         Assert.True(griffon.OnGround);
     }
+
+    [Fact]
+    public void F2_AFlyingWildGriffonGuardsItsNestByFlightAndLands()
+    {
+        using var host = new GameHost();
+        host.JoinPlayer("uid-lorri", "Lorri", new Vec3d(8.5, 4, 0.5));
+        host.Spawn("lorrivel:wild-griffon-nest-eggs", new Vec3d(0.5, 4, 0.5));
+        var griffon = host.Spawn("lorrivel:griffon-wild-male", new Vec3d(0.5, 14, 0.5));
+        var flight = griffon.GetBehavior<BehaviorFlight>();
+        flight.SetFlying(true);
+
+        host.RunSeconds(1);
+        Assert.True(flight.IsFlying);
+        Assert.InRange(griffon.Pos.X, 4.5, 8.5);
+        Assert.InRange(griffon.Pos.Y, 4.5, 13.9);
+
+        host.RunSeconds(3);
+        Assert.False(flight.IsFlying);
+        Assert.True(griffon.OnGround);
+    }
 }

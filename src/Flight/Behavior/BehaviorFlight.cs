@@ -58,15 +58,12 @@ public class BehaviorFlight : EntityBehavior
     public override void OnGameTick(float deltaTime)
     {
         if (entity.World.Side != EnumAppSide.Server || !IsFlying) return;
-        if (entity.World.ElapsedMilliseconds < holdGroundUntilMs)
-        {
-            flightTarget = null;
-            if (entity.OnGround) SetFlying(false);
-            else entity.Pos.Y -= landSpeed * deltaTime;
-            return;
-        }
+        bool holdingGround = entity.World.ElapsedMilliseconds < holdGroundUntilMs;
+        if (holdingGround && entity.OnGround) { SetFlying(false); return; }
+        // While holding ground it still steers toward its target, but only sinks.
+        if (holdingGround) entity.Pos.Y -= landSpeed * deltaTime;
         if (flightTarget == null) return;
-        double dx = flightTarget.X - entity.Pos.X, dy = flightTarget.Y - entity.Pos.Y, dz = flightTarget.Z - entity.Pos.Z;
+        double dx = flightTarget.X - entity.Pos.X, dy = holdingGround ? 0 : flightTarget.Y - entity.Pos.Y, dz = flightTarget.Z - entity.Pos.Z;
         double distance = System.Math.Sqrt(dx * dx + dy * dy + dz * dz);
         if (distance < 0.01) return;
         double step = System.Math.Min(distance, flySpeed * (Sprinting ? 2 : 1) * deltaTime);
