@@ -9,16 +9,15 @@ namespace Vintagestory.API.Common
 {
     public class EntityControls
     {
-        public bool Forward, Backward, Left, Right, Jump, Sneak, Sprint, Up, Down, ShiftKey, CtrlKey;
+        public bool Forward, Backward, Left, Right, Jump, Sneak, Sprint, ShiftKey;
         public float MovespeedMultiplier = 1f;
-        public void StopAllMovement() { Forward = Backward = Left = Right = Jump = Sneak = Sprint = Up = Down = false; }
+        public void StopAllMovement() { Forward = Backward = Left = Right = Jump = Sneak = Sprint = false; }
     }
 
     public class EntitySelection
     {
         public Entity Entity;
         public int SelectionBoxIndex = -1;
-        public Vec3d HitPosition = new Vec3d();
     }
 
     public class SeatConfig

@@ -14,7 +14,6 @@ namespace Vintagestory.API.Common
         public AssetLocation Code;
         public string Class;
         public JsonObject Attributes;
-        public Dictionary<string, string> VariantStrict = new();
         public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handHandling) { }
     }
 
