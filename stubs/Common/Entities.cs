@@ -34,6 +34,7 @@ namespace Vintagestory.API.Common.Entities
         public CompositeShape Shape;
         public Dictionary<string, CompositeTexture> Textures = new();
         public JsonObject[] BehaviorsAsJsonObj = Array.Empty<JsonObject>();
+        public object Clone() => MemberwiseClone();
     }
 
     public class EntityServerProperties
@@ -51,7 +52,13 @@ namespace Vintagestory.API.Common.Entities
         public EntityClientProperties Client = new();
         public EntityServerProperties Server = new();
         public Cuboidf CollisionBox = new Cuboidf(-0.4f, 0, -0.4f, 0.4f, 1, 0.4f);
-        public EntityProperties Clone() => (EntityProperties)MemberwiseClone();
+        /// <summary>Each entity's own copy, so its client size is its own.</summary>
+        public EntityProperties Clone()
+        {
+            var copy = (EntityProperties)MemberwiseClone();
+            copy.Client = (EntityClientProperties)Client.Clone();
+            return copy;
+        }
     }
 
     public class EntitySidedProperties

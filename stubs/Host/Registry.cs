@@ -40,7 +40,7 @@ namespace GameStub
         public Entity CreateEntity(EntityProperties entityType)
         {
             var entity = (Entity)Activator.CreateInstance(Find(EntityClasses, entityType.Class ?? "EntityAgent", "entity"));
-            entity.Properties = entityType;
+            entity.Properties = entityType.Clone();
             entity.Code = entityType.Code;
             return entity;
         }
