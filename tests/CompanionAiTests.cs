@@ -24,7 +24,6 @@ public class CompanionAiTests
 
     internal static void Command(GameHost host, Entity companion, params byte[] data) => host.Client.NetworkImpl.SendEntityPacket(companion.EntityId, 8610, data);
     static double Distance(Entity a, Entity b) => Math.Sqrt(Math.Pow(a.Pos.X - b.Pos.X, 2) + Math.Pow(a.Pos.Z - b.Pos.Z, 2));
-    static float Health(Entity e) => e.GetBehavior<EntityBehaviorHealth>().Health;
     static DamageSource Bite(Entity by) => new() { Source = EnumDamageSource.Entity, SourceEntity = by, Type = EnumDamageType.SlashingAttack };
 
     [Theory]
@@ -56,10 +55,10 @@ public class CompanionAiTests
         var wolf = host.Spawn("lorrivel:direwolf-male", new Vec3d(8.5, 4, 0.5));
         Command(host, griffon, 12);
 
-        for (int i = 0; i < 100 && Health(wolf) == 30; i++) host.Tick();
-        Assert.Equal(22, Health(wolf));
+        for (int i = 0; i < 100 && Riding.Health(wolf) == 30; i++) host.Tick();
+        Assert.Equal(22, Riding.Health(wolf));
         host.RunSeconds(2.2f);
-        Assert.Equal(6, Health(wolf));
+        Assert.Equal(6, Riding.Health(wolf));
     }
 
     [Fact]
@@ -85,8 +84,8 @@ public class CompanionAiTests
         Assert.False(owner.Entity.ReceiveDamage(Bite(defensive), 5));
         Assert.False(protective.ReceiveDamage(Bite(defensive), 5));
         Assert.True(biter.ReceiveDamage(Bite(defensive), 5));
-        Assert.Equal(14, Health(owner.Entity));
-        Assert.Equal(40, Health(protective));
+        Assert.Equal(14, Riding.Health(owner.Entity));
+        Assert.Equal(40, Riding.Health(protective));
     }
 
     [Fact]

@@ -21,8 +21,7 @@ public class CompanionDialogTests
     static (Player Owner, Entity Companion) Claimed(GameHost host, string code = "lorrivel:griffon-tamed-male")
     {
         var owner = host.JoinPlayer("uid-lorri", "Lorri");
-        var companion = host.Spawn(code, Beside);
-        host.Interact(owner, companion);
+        var companion = CompanionAiTests.Claimed(host, owner, Beside.X, code);
         host.Tick();
         return (owner, companion);
     }
@@ -40,7 +39,7 @@ public class CompanionDialogTests
            ?? dialog.SingleComposer.ElementsOf<GuiElementTextButton>().First(b => b.Text == textOrKey);
 
     static void Packet(GameHost host, Entity companion, byte command, string text = "")
-        => host.Client.NetworkImpl.SendEntityPacket(companion.EntityId, 8610, new[] { command }.Concat(Encoding.UTF8.GetBytes(text)).ToArray());
+        => CompanionAiTests.Command(host, companion, new[] { command }.Concat(Encoding.UTF8.GetBytes(text)).ToArray());
 
     [Fact]
     public void C2_OwnerShiftClickOpensTheCommandDialog()

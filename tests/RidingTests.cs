@@ -35,9 +35,7 @@ static class Riding
     /// <summary>An ordinary game creature that the test declares, since the stand-in has none.</summary>
     public static Entity Creature(GameHost host, Vec3d position, string code = "game:pig-sow")
     {
-        foreach (var world in new World[] { host.Server.WorldImpl, host.Client.WorldImpl })
-            world.EntityTypes[code] = new EntityProperties { Code = new AssetLocation(code), Class = "EntityAgent",
-                Server = new EntityServerProperties { BehaviorsAsJsonObj = new[] { new JsonObject(JObject.Parse("{code:'health',maxhealth:20}")) } } };
+        GriffonFeatureTests.Declare(host, code, "[{code:'health',maxhealth:20}]");
         return host.Spawn(code, position);
     }
 

@@ -95,7 +95,7 @@ namespace GameStub
         public void SendPacket<T>(T message)
         {
             var copy = Transfer(message, out var target);
-            if (target.handlers.TryGetValue(typeof(T), out var handler)) ((NetworkClientMessageHandler<T>)handler)(target.LocalPlayer(), copy);
+            target.ReceiveFrom(target.LocalPlayer(), copy);
         }
 
         /// <summary>A packet from the client of a player who plays elsewhere reaches this server channel's handler.</summary>
