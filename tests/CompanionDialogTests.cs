@@ -51,7 +51,7 @@ public class CompanionDialogTests
 
         var composer = dialog.SingleComposer;
         var texts = composer.ElementsOf<GuiElementStaticText>().Select(t => t.Text).ToArray();
-        Assert.All(new[] { "Lorri", "Tamed Griffon (male)", "Griffon", "Movement - Current: Follow", "Combat stance: Defensive" }, t => Assert.Contains(t, texts));
+        Assert.All(new[] { "Owner:", "Lorri", "Tamed Griffon (male)", "Griffon", "Movement - Current: Follow", "Combat stance: Defensive" }, t => Assert.Contains(t, texts));
         var buttons = composer.ElementsOf<GuiElementTextButton>().Select(b => b.Text).ToArray();
         Assert.All(new[] { "Follow", "Stay", "Wander", "Passive", "Defensive", "Aggressive", "Protective", "Recall", "Access modes" }, t => Assert.Contains(t, buttons));
         Assert.True(composer.GetToggleButton("pvemode").On);

@@ -84,7 +84,7 @@ namespace LorriVel.Commands
                 .AddShadedDialogBG(bgBounds, false)
                 .AddInset(ElementBounds.Fixed(2, 2, 198, 162), 4)
                 .AddInset(ElementBounds.Fixed(2, 166, 198, 197), 4)
-                .AddStaticText("Owner;", labelFont, ElementBounds.Fixed(8, 177, 182, 28))
+                .AddStaticText("Owner:", labelFont, ElementBounds.Fixed(8, 177, 182, 28))
                 .AddStaticText(
                     ownerName,
                     valueFont,
