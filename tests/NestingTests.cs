@@ -163,7 +163,7 @@ public class NestingTests
         var egg = host.Spawn("lorrivel:griffon-egg-2", new Vec3d(0.5, 4, 0.5));
         host.Clock.HoursPerSecond = 60;
         host.RunSeconds(10);
-        Assert.Contains("Needs heat to hatch", egg.GetInfoText());
+        Assert.Contains("Needs heat to hatch", host.ClientEntity(egg).GetInfoText());
 
         Assert.Equal(EnumHandling.PreventDefault, host.Interact(player, egg));
 
