@@ -292,13 +292,13 @@ public class CompanionDialogTests
     {
         using var host = new GameHost();
         var owner = host.JoinPlayer("uid-lorri", "Lorri");
-        var wolf = host.Spawn("lorrivel:tame-direwolf-female", Beside);
+        var wolf = host.Spawn("lorrivel:griffon-juvenile-tamed-female", Beside);
         Assert.StartsWith("FS Wilds companion: Unclaimed", host.ClientEntity(wolf).GetInfoText());
 
         host.Interact(owner, wolf);
         host.Tick();
 
-        Assert.Equal(new[] { "Health: 35 / 35", "Companion of Lorri", "Command: Follow", "Stance: Defensive", "Combat mode: PVE", "Shift + right-click: open command menu" },
+        Assert.Equal(new[] { "Health: 25 / 25", "Companion of Lorri", "Command: Follow", "Stance: Defensive", "Combat mode: PVE", "Shift + right-click: open command menu" },
             host.ClientEntity(wolf).GetInfoText().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
     }
 
