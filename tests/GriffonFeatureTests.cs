@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using GameStub;
 using Newtonsoft.Json.Linq;
@@ -70,7 +71,7 @@ public class GriffonFeatureTests
     }
 
     [Fact]
-    public void G3_ClientShapeUsesTheRolledMarkingsAndFeatherOverlay()
+    public void G3_ClientShapeUsesTheRolledMarkingsAndFeatherOverlayWithDeclaredTextures()
     {
         using var host = new GameHost();
         var griffon = host.Spawn("lorrivel:griffon-tamed-female", new Vec3d(2.5, 4, 0.5));
@@ -91,6 +92,17 @@ public class GriffonFeatureTests
         Assert.Equal("fswgriffonwingtip3", wing.FacesResolved[0].Texture);
         Assert.Equal("fswgriffonspotseye2", feathers.Texture);
         Assert.Equal(new float[] { 0, 0, 16, 16 }, feathers.Uv);
+
+        var client = host.ClientEntity(griffon);
+        static IEnumerable<ShapeElement> Elements(ShapeElement[] elements) => elements?.SelectMany(e => Elements(e.Children).Prepend(e)) ?? [];
+        for (int variant = 0; variant <= 14; variant++)
+        {
+            watched.SetInt(BehaviorGriffonMarkings.WingKey, variant);
+            watched.SetInt(BehaviorGriffonMarkings.EyeKey, (variant - 1) % 6 + 1);
+            watched.SetBool(BehaviorGriffonMarkings.SpotsKey, variant > 7);
+            host.Sync();
+            Assert.All(Elements(client.TesselatedShape.Elements).SelectMany(e => e.FacesResolved).Where(f => f != null), f => Assert.Contains(f.Texture, client.Properties.Client.Textures.Keys));
+        }
     }
 
     [Theory]
