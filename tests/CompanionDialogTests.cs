@@ -162,7 +162,7 @@ public class CompanionDialogTests
         using var host = new GameHost();
         var (owner, bison) = Claimed(host, "lorrivel:bison-tamed-female");
         var dialog = OpenCommands(host, owner, bison);
-        if (mounted) host.Interact(owner, bison);
+        if (mounted) host.Interact(owner, bison, selectionBoxIndex: 1);
         else bison.GetBehavior<EntityBehaviorMortallyWoundable>().HealthState = EnumMortallyWoundedState.MortallyWounded;
 
         Button(dialog, "Stay").Click();

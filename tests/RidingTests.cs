@@ -119,19 +119,23 @@ public class RidingTests
     }
 
     [Fact]
-    public void M4_MountingOnlyFromTheDriversBoxAndWhileNoDriverSits()
+    public void M4_MountingOnlyFromTheDriversBoxWhileNoDriverSitsAndAPrivateOneRefusesOthers()
     {
         using var host = new GameHost();
         var owner = host.JoinPlayer("uid-lorri", "Lorri");
         var other = host.JoinPlayer("uid-vel", "Vel", withClient: false);
-        var griffon = host.Spawn("lorrivel:griffon-tamed-male", new Vec3d(2.5, 4, 0.5));
-        host.Interact(owner, griffon);
+        var bison = host.Spawn("lorrivel:bison-tamed-male", new Vec3d(2.5, 4, 0.5));
+        host.Interact(owner, bison);
+        CompanionAiTests.Command(host, bison, 51);
 
-        host.Interact(owner, griffon, selectionBoxIndex: 2);
+        host.Interact(other, bison, selectionBoxIndex: 1);
+        Assert.Null(other.Entity.MountedOn);
+        host.Interact(owner, bison, selectionBoxIndex: 2);
         Assert.Null(owner.Entity.MountedOn);
-        host.Interact(owner, griffon, selectionBoxIndex: 1);
+        host.Interact(owner, bison, selectionBoxIndex: 1);
         Assert.Equal("RiderAP", owner.Entity.MountedOn?.Config.APName);
-        host.Interact(other, griffon, selectionBoxIndex: 1);
+        bison.GetBehavior<FSWildsBehavior>().TrySetAccessMode("uid-lorri", 0);
+        host.Interact(other, bison, selectionBoxIndex: 1);
         Assert.Null(other.Entity.MountedOn);
     }
 
