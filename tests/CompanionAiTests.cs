@@ -27,23 +27,26 @@ public class CompanionAiTests
     static DamageSource Bite(Entity by) => new() { Source = EnumDamageSource.Entity, SourceEntity = by, Type = EnumDamageType.SlashingAttack };
 
     [Theory]
-    [InlineData(0, true)]
-    [InlineData(1, false)]
-    [InlineData(2, false)]
-    public void C9_OnlyFollowModeKeepsFollowingAFarOwner(byte mode, bool follows)
+    [InlineData(0)]
+    [InlineData(1)]
+    [InlineData(2)]
+    public void C9_OnlyFollowModeFollowsAFarOwnerStayHoldsAndWanderRoams(byte mode)
     {
         using var host = new GameHost();
         var owner = host.JoinPlayer("uid-lorri", "Lorri");
-        var griffon = Claimed(host, owner, 10.5);
+        var wolf = Claimed(host, owner, 10.5, "lorrivel:tame-direwolf-male");
         host.RunSeconds(1);
-        double midway = Distance(griffon, owner.Entity);
-        Command(host, griffon, mode);
+        double midway = Distance(wolf, owner.Entity);
+        Command(host, wolf, mode);
 
-        host.RunSeconds(4);
+        host.RunSeconds(3);
+        var (settled, distance) = (wolf.Pos.XYZ, Distance(wolf, owner.Entity));
+        host.RunSeconds(3);
 
         Assert.InRange(midway, 7, 8);
-        if (follows) Assert.InRange(Distance(griffon, owner.Entity), 3.3, 3.5);
-        else Assert.Equal(midway, Distance(griffon, owner.Entity), 3);
+        if (mode == 0) Assert.InRange(distance, 3.3, 3.5);
+        else Assert.Equal(midway, distance, 3);
+        Assert.Equal(mode == 1, wolf.Pos.XYZ.SquareDistanceTo(settled) == 0);
     }
 
     [Fact]
@@ -51,9 +54,9 @@ public class CompanionAiTests
     {
         using var host = new GameHost();
         var owner = host.JoinPlayer("uid-lorri", "Lorri");
-        var griffon = Claimed(host, owner, 2.5);
+        var tame = Claimed(host, owner, 2.5, "lorrivel:tame-direwolf-female");
         var wolf = host.Spawn("lorrivel:direwolf-male", new Vec3d(8.5, 4, 0.5));
-        Command(host, griffon, 12);
+        Command(host, tame, 12);
 
         for (int i = 0; i < 100 && Riding.Health(wolf) == 30; i++) host.Tick();
         Assert.Equal(22, Riding.Health(wolf));
@@ -103,7 +106,7 @@ public class CompanionAiTests
         Assert.InRange(Distance(far, owner.Entity), 2.8, 2.9);
         host.RunSeconds(11);
         Assert.InRange(Distance(stuck, owner.Entity), 19, 20);
-        host.RunSeconds(3);
+        host.RunSeconds(1.1f);
         Assert.InRange(Distance(stuck, owner.Entity), 2, 3.5);
     }
 

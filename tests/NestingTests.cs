@@ -113,7 +113,7 @@ public class NestingTests
         if (!attended) female.Die(EnumDespawnReason.Removed);
 
         host.Clock.HoursPerSecond = 30;
-        host.RunSeconds(15);
+        host.RunSeconds(17);
 
         Assert.Equal(cubs, All(host, "lorrivel:griffon-cub-tamed").Length);
         Assert.Equal(3 - cubs, nest.CountEggs());

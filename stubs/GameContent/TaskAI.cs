@@ -140,6 +140,35 @@ namespace Vintagestory.GameContent
         }
     }
 
+    /// <summary>The game's plain wander task: after a pause, walks to a random spot a few blocks away.</summary>
+    public class AiTaskWander : AiTaskBase
+    {
+        const int PauseMs = 5000;
+        const double MaxDistance = 5;
+        readonly float moveSpeed;
+        long nextWanderMs;
+        bool done;
+        public AiTaskWander(EntityAgent entity, JsonObject taskConfig, JsonObject aiConfig) : base(entity, taskConfig, aiConfig)
+        {
+            moveSpeed = taskConfig["movespeed"].AsFloat(0.03f);
+            nextWanderMs = entity.World.ElapsedMilliseconds + PauseMs;
+        }
+        public override bool ShouldExecute() => entity.World.ElapsedMilliseconds >= nextWanderMs;
+        public override void StartExecute()
+        {
+            done = false;
+            double angle = entity.World.Rand.NextDouble() * 2 * Math.PI, distance = MaxDistance * (0.5 + entity.World.Rand.NextDouble() / 2);
+            var target = new Vec3d(entity.Pos.X + Math.Sin(angle) * distance, entity.Pos.Y, entity.Pos.Z + Math.Cos(angle) * distance);
+            pathTraverser.NavigateTo_Async(target, moveSpeed, 0.5f, () => done = true, () => done = true);
+        }
+        public override bool ContinueExecute(float dt) => !done;
+        public override void FinishExecute(bool cancelled)
+        {
+            base.FinishExecute(cancelled);
+            nextWanderMs = entity.World.ElapsedMilliseconds + PauseMs;
+        }
+    }
+
     public static class ApiTaskAdditions
     {
         public static void RegisterAiTask<T>(this ICoreServerAPI sapi, string code) where T : AiTaskBase

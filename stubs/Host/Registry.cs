@@ -30,7 +30,7 @@ namespace GameStub
         public readonly Dictionary<string, Type> BlockClasses = new() { ["Block"] = typeof(Block), ["BlockHenbox"] = typeof(BlockHenbox) };
         public readonly Dictionary<string, Type> BlockEntityClasses = new() { ["HenBox"] = typeof(BlockEntityHenBox) };
         public readonly Dictionary<string, Type> BlockEntityBehaviors = new();
-        public readonly Dictionary<string, Type> AiTasks = new();
+        public readonly Dictionary<string, Type> AiTasks = new() { ["wander"] = typeof(AiTaskWander) };
 
         public ClassRegistry(World world) { this.world = world; }
 
