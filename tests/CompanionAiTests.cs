@@ -4,6 +4,7 @@ using System.Linq;
 using GameStub;
 using LorriVel.Commands;
 using Newtonsoft.Json.Linq;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Datastructures;
@@ -167,6 +168,28 @@ public class CompanionAiTests
         var waypoint = Assert.Single(host.Server.Mods.GetModSystem<WorldMapManager>().MapLayers.OfType<WaypointMapLayer>().Single().Waypoints);
         Assert.Equal(("Tamed Griffon (male) - Gravestone", "uid-lorri", "gravestone"), (waypoint.Title, waypoint.OwningPlayerUid, waypoint.Icon));
         Assert.Empty(ships);
+    }
+
+    [Fact]
+    public void L1_AfterAReloadAStayCompanionKeepsOwnerNameAndPlaceAndACarriedCreatureIsLetGo()
+    {
+        using var host = Riding.Host(out var owner);
+        var griffon = Riding.Ride(host, owner, "griffon-tamed-female");
+        var pig = Riding.Creature(host, griffon.Pos.XYZ.Add(0, 0, 2.5));
+        Riding.Press(host, GlKeys.R);
+        var wolf = Claimed(host, owner, 10.5, "lorrivel:tame-direwolf-male");
+        Command(host, wolf, 1);
+        Assert.True(pig.WatchedAttributes.GetBool("fswGriffonCarried"));
+
+        host.SaveAndLoad();
+        var (loadedPig, loadedWolf) = (host.Server.WorldImpl.GetEntityById(pig.EntityId), host.Server.WorldImpl.GetEntityById(wolf.EntityId));
+        Assert.False(loadedPig.WatchedAttributes.GetBool("fswGriffonCarried"));
+        host.RunSeconds(7);
+
+        Assert.NotSame(wolf, loadedWolf);
+        Assert.Equal(wolf.Pos.XYZ.ToString(), loadedWolf.Pos.XYZ.ToString());
+        Assert.Equal(("uid-lorri", 1), (loadedWolf.WatchedAttributes.GetString("fswCompanionOwnerUid"), loadedWolf.WatchedAttributes.GetInt("fswCompanionMoveMode")));
+        Assert.Equal("Tame Dire Wolf (male)", host.ClientEntity(loadedWolf).GetName());
     }
 
     class AiTaskWanderProbe(EntityAgent e, JsonObject c, JsonObject a) : AiTaskBase(e, c, a) { public override bool ShouldExecute() => true; }

@@ -216,6 +216,27 @@ namespace GameStub
                 if (Server.WorldImpl.GetEntityById(client.EntityId) == null) clientWorld.Despawn(client);
         }
 
+        /// <summary>Saves the world and loads it again: each server entity but the players comes back as a new instance with the same id and type,
+        /// from a copy of its watched attributes and position, through OnEntityLoaded and the server's OnEntityLoaded event; the client sees it spawn anew.</summary>
+        public void SaveAndLoad()
+        {
+            var world = Server.WorldImpl;
+            foreach (var saved in world.LoadedEntities.Values.Where(e => e is not EntityPlayer).ToArray())
+            {
+                var loaded = Server.Registry.CreateEntity(world.GetEntityType(saved.Code));
+                loaded.EntityId = saved.EntityId;
+                loaded.WatchedAttributes.SyncFrom(saved.WatchedAttributes);
+                loaded.Pos.SetFrom(saved.Pos);
+                if (loaded is EntityItem item) item.Itemstack = ((EntityItem)saved).Itemstack;
+                if (ClientEntity(saved) is { } client) Client.WorldImpl.Despawn(client);
+                world.LoadedEntities[loaded.EntityId] = loaded;
+                loaded.Initialize(loaded.Properties, Server);
+                loaded.OnEntityLoaded();
+                Server.EventImpl.TriggerEntityLoaded(loaded);
+            }
+            Sync();
+        }
+
         static void SyncMount(EntityAgent server, EntityAgent client, ClientWorld clientWorld)
         {
             var seat = server.MountedOn == null ? null
