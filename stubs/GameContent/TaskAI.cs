@@ -147,7 +147,6 @@ namespace Vintagestory.GameContent
         const double MaxDistance = 5;
         readonly float moveSpeed;
         long nextWanderMs;
-        bool done;
         public AiTaskWander(EntityAgent entity, JsonObject taskConfig, JsonObject aiConfig) : base(entity, taskConfig, aiConfig)
         {
             moveSpeed = taskConfig["movespeed"].AsFloat(0.03f);
@@ -156,12 +155,11 @@ namespace Vintagestory.GameContent
         public override bool ShouldExecute() => entity.World.ElapsedMilliseconds >= nextWanderMs;
         public override void StartExecute()
         {
-            done = false;
             double angle = entity.World.Rand.NextDouble() * 2 * Math.PI, distance = MaxDistance * (0.5 + entity.World.Rand.NextDouble() / 2);
             var target = new Vec3d(entity.Pos.X + Math.Sin(angle) * distance, entity.Pos.Y, entity.Pos.Z + Math.Cos(angle) * distance);
-            pathTraverser.NavigateTo_Async(target, moveSpeed, 0.5f, () => done = true, () => done = true);
+            pathTraverser.NavigateTo_Async(target, moveSpeed, 0.5f, null, null);
         }
-        public override bool ContinueExecute(float dt) => !done;
+        public override bool ContinueExecute(float dt) => pathTraverser.Active;
         public override void FinishExecute(bool cancelled)
         {
             base.FinishExecute(cancelled);
