@@ -229,9 +229,7 @@ namespace GameStub
                 loaded.Pos.SetFrom(saved.Pos);
                 if (loaded is EntityItem item) item.Itemstack = ((EntityItem)saved).Itemstack;
                 if (ClientEntity(saved) is { } client) Client.WorldImpl.Despawn(client);
-                world.LoadedEntities[loaded.EntityId] = loaded;
-                loaded.Initialize(loaded.Properties, Server);
-                loaded.OnEntityLoaded();
+                world.LoadEntity(loaded);
                 Server.EventImpl.TriggerEntityLoaded(loaded);
             }
             Sync();

@@ -198,6 +198,14 @@ namespace GameStub
             entity.OnEntitySpawn();
         }
 
+        /// <summary>Puts an entity loaded from a save into the world: its behaviours are built and told it was loaded.</summary>
+        public void LoadEntity(Entity entity)
+        {
+            LoadedEntities[entity.EntityId] = entity;
+            entity.Initialize(entity.Properties, Api);
+            entity.OnEntityLoaded();
+        }
+
         public Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null)
         {
             var item = (EntityItem)((ClassRegistry)ClassRegistry).CreateEntity(GetEntityType(new AssetLocation("game:item")));
