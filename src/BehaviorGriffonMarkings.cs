@@ -58,9 +58,9 @@ public class BehaviorGriffonMarkings : EntityBehavior
         if (entity.World.Side != EnumAppSide.Client || entityShape == null || entity.Properties.Client?.Textures == null) return;
         // Clamped to 0..length, with 0 meaning no overlay, so out-of-range saved values can't
         // build unknown texture names.
-        int wing = Math.Clamp(((ITreeAttribute)entity.WatchedAttributes).GetInt(WingKey, 0), 0, WingOverlays.Length);
-        bool spots = ((ITreeAttribute)entity.WatchedAttributes).GetBool(SpotsKey, false);
-        int eye = Math.Clamp(((ITreeAttribute)entity.WatchedAttributes).GetInt(EyeKey, 0), 0, EyeOverlays.Length);
+        int wing = Math.Clamp(entity.WatchedAttributes.GetInt(WingKey, 0), 0, WingOverlays.Length);
+        bool spots = entity.WatchedAttributes.GetBool(SpotsKey, false);
+        int eye = Math.Clamp(entity.WatchedAttributes.GetInt(EyeKey, 0), 0, EyeOverlays.Length);
         if (wing == 0 && !spots && eye == 0) return;
         // Entity types whose textures lack the spots entry get no overlays.
         if (!entity.Properties.Client.Textures.ContainsKey("fswgriffonspots")) return;
@@ -114,7 +114,7 @@ public class BehaviorGriffonMarkings : EntityBehavior
     public static void CopyVariants(Entity source, Entity target)
     {
         foreach (string key in new[] { WingKey, SpotsKey, EyeKey, "fswArmFeathers" })
-            if (((TreeAttribute)source.WatchedAttributes).HasAttribute(key))
-                ((TreeAttribute)target.WatchedAttributes)[key] = ((TreeAttribute)source.WatchedAttributes)[key].Clone();
+            if (source.WatchedAttributes.HasAttribute(key))
+                target.WatchedAttributes[key] = source.WatchedAttributes[key].Clone();
     }
 }

@@ -2,7 +2,6 @@ using System;
 using HarmonyLib;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Datastructures;
 using Vintagestory.API.Server;
 using Vintagestory.GameContent;
 
@@ -31,7 +30,7 @@ public class GriffonTrophySystem : ModSystem
     {
         Entity entity = __instance.entity;
         if (__state || !__instance.DropsGenerated || entity.Alive || entity.Code.Domain != "lorrivel") return;
-        string code = TrophyCode(entity.Code.Path, ((TreeAttribute)entity.WatchedAttributes).GetInt("textureIndex"), ((TreeAttribute)entity.WatchedAttributes).GetInt(BehaviorGriffonMarkings.EyeKey), ((TreeAttribute)entity.WatchedAttributes).GetBool(BehaviorGriffonMarkings.SpotsKey));
+        string code = TrophyCode(entity.Code.Path, entity.WatchedAttributes.GetInt("textureIndex"), entity.WatchedAttributes.GetInt(BehaviorGriffonMarkings.EyeKey), entity.WatchedAttributes.GetBool(BehaviorGriffonMarkings.SpotsKey));
         if (code == null) return;
         Item item = entity.World.GetItem(new AssetLocation("lorrivel", code));
         if (item == null)

@@ -55,7 +55,7 @@ public class MountedInfoHudSystem : ModSystem
         if (
             __result
             && ShouldHide(
-                (EntityPlayer?)clientApi?.World.Player?.Entity,
+                clientApi?.World.Player?.Entity,
                 ___currentEntity
             )
         )
