@@ -51,8 +51,8 @@ namespace LorriVel
             // Markings are applied to the overlay too, so the feathers match the body spots and
             // eye variant.
             BehaviorGriffonMarkings.ApplyMarkings(overlay.Elements, 0,
-                entity.WatchedAttributes.GetBool("fswBodySpots", false),
-                entity.WatchedAttributes.GetInt("fswEyeVariant", 0));
+                entity.WatchedAttributes.GetBool(BehaviorGriffonMarkings.SpotsKey, false),
+                entity.WatchedAttributes.GetInt(BehaviorGriffonMarkings.EyeKey, 0));
             // Emptying the overlay's textures and matching its size makes it draw with the
             // parent's textures.
             overlay.Textures.Clear(); overlay.TextureSizes.Clear();

@@ -113,7 +113,7 @@ public class BehaviorGriffonMarkings : EntityBehavior
     /// </summary>
     public static void CopyVariants(Entity source, Entity target)
     {
-        foreach (string key in new[] { WingKey, SpotsKey, EyeKey, "fswArmFeathers" })
+        foreach (string key in new[] { WingKey, SpotsKey, EyeKey, BehaviorGriffonFeathers.VariantKey })
             if (source.WatchedAttributes.HasAttribute(key))
                 target.WatchedAttributes[key] = source.WatchedAttributes[key].Clone();
     }

@@ -635,7 +635,7 @@ namespace LorriVel.Commands
                 return player.Player?.PlayerUID != ownerUid && attacker.WatchedAttributes.GetInt(PvpModeKey, 0) == 1;
             // GetString returns null when the key is absent, so this falls back to the "ownedby"
             // uid.
-            string targetOwner = target.WatchedAttributes.GetString("fswCompanionOwnerUid") ?? target.WatchedAttributes.GetTreeAttribute("ownedby")?.GetString("uid");
+            string targetOwner = target.WatchedAttributes.GetString(OwnerUidKey) ?? target.WatchedAttributes.GetTreeAttribute("ownedby")?.GetString("uid");
             if (targetOwner == ownerUid) return false;
             return !FswCompanionUtil.IsTamedEntity(target) || defensiveTarget ||
                    (attacker.WatchedAttributes.GetLong("fswCompanionCombatTargetId") == target.EntityId &&

@@ -33,7 +33,7 @@ namespace LorriVel.Commands
             this.onClosed = onClosed;
             // A missing attribute means 0, Public. A stored value other than 0 or 1 lights neither
             // toggle and is sent back unchanged on Confirm.
-            accessMode = companion.WatchedAttributes.GetInt("fswCompanionAccessMode", 0);
+            accessMode = companion.WatchedAttributes.GetInt(FSWildsBehavior.AccessModeKey, 0);
 
             ElementBounds dialog = ElementStdBounds.AutosizedMainDialog.WithAlignment(EnumDialogArea.CenterMiddle);
             SingleComposer = capi.Gui

@@ -242,11 +242,11 @@ public class AiTaskFswNesting : AiTaskBase {
         var tree = new TreeAttribute();
         // The dimension is stored so that LoadNestPosition ignores a nest in another dimension.
         tree.SetInt("x", nestPos.X); tree.SetInt("y", nestPos.Y); tree.SetInt("z", nestPos.Z); tree.SetInt("dimension", nestPos.dimension);
-        entity.WatchedAttributes["fswBuiltNest"] = tree;
-        entity.WatchedAttributes.MarkPathDirty("fswBuiltNest");
+        entity.WatchedAttributes[EntityBehaviorFswReproduction.NestPosKey] = tree;
+        entity.WatchedAttributes.MarkPathDirty(EntityBehaviorFswReproduction.NestPosKey);
     }
     private BlockPos LoadNestPosition() {
-        var tree = entity.WatchedAttributes.GetTreeAttribute("fswBuiltNest");
+        var tree = entity.WatchedAttributes.GetTreeAttribute(EntityBehaviorFswReproduction.NestPosKey);
         if (tree == null || tree.GetInt("dimension") != entity.Pos.Dimension) return null;
         return new BlockPos(tree.GetInt("x"), tree.GetInt("y"), tree.GetInt("z"), tree.GetInt("dimension"));
     }
@@ -277,7 +277,7 @@ public class AiTaskFswNesting : AiTaskBase {
         egg.Pos.SetFrom(entity.Pos);
         egg.Pos.SetPos(entity.Pos.X + System.Math.Cos(angle) * .45, entity.Pos.Y + .05, entity.Pos.Z + System.Math.Sin(angle) * .45);
         egg.Pos.Motion.Set(0, 0, 0);
-        egg.WatchedAttributes["fswEggChick"] = stack.Attributes["chick"].Clone();
+        egg.WatchedAttributes[EntityBehaviorFswEgg.ChickKey] = stack.Attributes["chick"].Clone();
         entity.World.SpawnEntity(egg);
         return true;
     }

@@ -14,11 +14,11 @@ public class ItemFswEgg : ItemCreature
     /// </summary>
     public static void RestoreProgress(ItemStack stack, Entity egg, double nowHours)
     {
-        var elapsed = Math.Max(0, stack.Attributes.GetDouble("fswEggIncubatedHours"));
-        egg.WatchedAttributes.SetDouble("fswEggStartHours", nowHours - elapsed);
-        egg.WatchedAttributes.SetDouble("fswEggIncubatedHours", elapsed);
+        var elapsed = Math.Max(0, stack.Attributes.GetDouble(EntityBehaviorFswEgg.ProgressKey));
+        egg.WatchedAttributes.SetDouble(EntityBehaviorFswEgg.StartKey, nowHours - elapsed);
+        egg.WatchedAttributes.SetDouble(EntityBehaviorFswEgg.ProgressKey, elapsed);
         var chick = stack.Attributes["chick"];
-        if (chick != null) egg.WatchedAttributes["fswEggChick"] = chick.Clone();
+        if (chick != null) egg.WatchedAttributes[EntityBehaviorFswEgg.ChickKey] = chick.Clone();
     }
 
     public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel,
@@ -38,7 +38,7 @@ public class ItemFswEgg : ItemCreature
 
         var stages = Attributes["stageEntities"].AsArray<string>(null, "game");
         var days = Math.Max(0.001, Attributes["incubationDays"].AsDouble(12));
-        var progress = Math.Max(0, slot.Itemstack.Attributes.GetDouble("fswEggIncubatedHours")) / (days * 24);
+        var progress = Math.Max(0, slot.Itemstack.Attributes.GetDouble(EntityBehaviorFswEgg.ProgressKey)) / (days * 24);
         // Example: 12 days is 288 hours; 144 hours with 3 stages gives progress 0.5 and stage 1.
         // Progress of 1 or more clamps to the last stage.
         var stage = Math.Min(stages.Length - 1, (int)(progress * stages.Length));
