@@ -146,9 +146,9 @@ public class BehaviorPlantSapling : EntityBehavior
             string rotation = block.Variant["rotation"];
             if (!wood || block.BlockMaterial != EnumBlockMaterial.Wood || !grown || (rotation != null && rotation != "ud")) return null;
         }
-        string wood2 = block.Variant["wood"];
-        if (string.IsNullOrEmpty(wood2) && !sapling) wood2 = fellingCode;
-        if (!string.IsNullOrEmpty(wood2)) return (wood2.Contains(':') ? new AssetLocation(wood2) : new AssetLocation(block.Code.Domain, wood2)).ToString();
+        string woodCode = block.Variant["wood"];
+        if (string.IsNullOrEmpty(woodCode) && !sapling) woodCode = fellingCode;
+        if (!string.IsNullOrEmpty(woodCode)) return (woodCode.Contains(':') ? new AssetLocation(woodCode) : new AssetLocation(block.Code.Domain, woodCode)).ToString();
         if (!sapling) return null;
         // The cover variant is normalised to "free" so that covered and uncovered saplings give
         // the same key.

@@ -81,7 +81,7 @@ namespace LorriVel.Commands
             string nametagName = entity.WatchedAttributes.GetTreeAttribute("nametag")?.GetString("name");
             // Default growth-stage nametags are replaced with the localized variant name, while a
             // custom companion name always wins.
-            bool hostNamedGriffonGrowth =
+            bool defaultGrowthName =
                 entity.Code.Domain == "lorrivel" &&
                 (nametagName == "Tamed Griffon Cub" || nametagName == "Tamed Juvenile Griffon" || nametagName == "Tamed Adolescent Griffon");
             if (entity.Code.Path == "griffon-cub-tamed")
@@ -92,7 +92,7 @@ namespace LorriVel.Commands
                 if (gender == "male" || gender == "female") variantName += "-" + gender;
             }
             if (!string.IsNullOrWhiteSpace(companionName)) nameTag.SetName(companionName);
-            else if (hostNamedGriffonGrowth || string.IsNullOrWhiteSpace(entity.WatchedAttributes.GetTreeAttribute("nametag")?.GetString("name")) ||
+            else if (defaultGrowthName || string.IsNullOrWhiteSpace(entity.WatchedAttributes.GetTreeAttribute("nametag")?.GetString("name")) ||
                      (entity.Code.Domain == "lorrivel" &&
                       ((entity.Code.Path.StartsWith("griffon-juvenile-tamed-") && entity.WatchedAttributes.GetTreeAttribute("nametag")?.GetString("name") == "Griffon Juvenile") ||
                        (entity.Code.Path.StartsWith("griffon-adolescent-tamed-") && entity.WatchedAttributes.GetTreeAttribute("nametag")?.GetString("name") == "Griffon Adolescent"))))

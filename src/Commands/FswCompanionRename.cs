@@ -80,10 +80,10 @@ namespace LorriVel.Commands
             byte[] bytes = Encoding.UTF8.GetBytes(text);
             // The payload is byte 40 followed by the UTF-8 name with no length prefix, so the name
             // length is the packet length minus one.
-            byte[] array = new byte[bytes.Length + 1];
-            array[0] = 40;
-            Buffer.BlockCopy(bytes, 0, array, 1, bytes.Length);
-            base.capi.Network.SendEntityPacket(this.companion.EntityId, 8610, array);
+            byte[] payload = new byte[bytes.Length + 1];
+            payload[0] = 40;
+            Buffer.BlockCopy(bytes, 0, payload, 1, bytes.Length);
+            base.capi.Network.SendEntityPacket(this.companion.EntityId, 8610, payload);
             TryClose();
             return true;
         }

@@ -96,16 +96,16 @@ public class GriffonMountedAbilities : ModSystem
     public bool RequestAbility(bool grab, bool fromHotkey = false)
     {
         var rider = capi.World.Player?.Entity;
-        var gt = rider?.MountedOn?.Entity;
+        var mount = rider?.MountedOn?.Entity;
         const long AbilityInputTraceIntervalMs = 2000;
         // The blocked-input log is throttled to once every 2 seconds.
-        if (capi.IsGamePaused || !CanUseAbilities(gt, rider) || (grab && !CanGrabWithMount(gt)))
+        if (capi.IsGamePaused || !CanUseAbilities(mount, rider) || (grab && !CanGrabWithMount(mount)))
         {
             if (capi.World.ElapsedMilliseconds >= nextInputTrace)
             {
                 nextInputTrace = capi.World.ElapsedMilliseconds + AbilityInputTraceIntervalMs;
                 capi.Logger.Notification("[FSW abilities] Input blocked: mount={0}, controlling={1}, paused={2}",
-                    gt?.Code, rider?.MountedOn?.CanControl, capi.IsGamePaused);
+                    mount?.Code, rider?.MountedOn?.CanControl, capi.IsGamePaused);
             }
             return false;
         }
@@ -118,11 +118,11 @@ public class GriffonMountedAbilities : ModSystem
         if (grab ? grabHeld : attackHeld) return true;
         if (grab) grabHeld = true; else attackHeld = true;
         capi.Logger.Notification("[FSW abilities] Sending {0} from driver {1} on mount {2}",
-            grab ? "grab" : "attack", rider.EntityId, gt.EntityId);
+            grab ? "grab" : "attack", rider.EntityId, mount.EntityId);
         // The animation plays locally at once. The server restarts it separately on the mount when
         // it accepts the request.
-        gt.StopAnimation("attack");
-        gt.StartAnimation("attack");
+        mount.StopAnimation("attack");
+        mount.StartAnimation("attack");
         if (grab) clientChannel?.SendPacket(new GriffonGrabPacket { Pressed = true });
         else SendBitePacket();
         return true;

@@ -138,12 +138,12 @@ public class AiTaskFswNesting : AiTaskBase {
         constructionIndex++;
         // With three construction stages, stage 0 is placed at start and digs advance to 1, 2 and
         // then ReadyNest, which ends the task at the check below.
-        string stone = constructionIndex < config.Construction.Length ? config.Construction[constructionIndex] : config.ReadyNest;
-        var block = entity.World.GetBlock(new AssetLocation(stone));
+        string nextStage = constructionIndex < config.Construction.Length ? config.Construction[constructionIndex] : config.ReadyNest;
+        var block = entity.World.GetBlock(new AssetLocation(nextStage));
         if (block == null || block.Id == 0) return false;
         // The same block entity stays in use, so its Block is set by hand and marked dirty.
         entity.World.BlockAccessor.ExchangeBlock(block.Id, nestPos); nest.Block = block; nest.MarkDirty(true);
-        expectedBlock = stone;
+        expectedBlock = nextStage;
         if (constructionIndex >= config.Construction.Length) return false;
         phase = 0; StartExcursion();
         return true;
@@ -166,14 +166,14 @@ public class AiTaskFswNesting : AiTaskBase {
         var saved = LoadNestPosition();
         var best = SuitableNest(saved, full);
         if (best != null) return best;
-        BlockEntityFswBreedingNest best2 = null; double bestDistance = double.MaxValue;
+        BlockEntityFswBreedingNest nearest = null; double bestDistance = double.MaxValue;
         Scan(pos => {
             var candidate = SuitableNest(pos, full);
             if (candidate == null) return;
             var distance = candidate.Position.SquareDistanceTo(entity.Pos.XYZ);
-            if (distance < bestDistance) { best2 = candidate; bestDistance = distance; }
+            if (distance < bestDistance) { nearest = candidate; bestDistance = distance; }
         });
-        return best2;
+        return nearest;
     }
     private BlockEntityFswBreedingNest SuitableNest(BlockPos pos, bool full) {
         if (pos == null || pos.dimension != entity.Pos.Dimension) return null;
