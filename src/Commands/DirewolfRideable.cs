@@ -64,7 +64,7 @@ public class DirewolfRideable : EntityBehaviorRideable
 
     public override void OnInteract(EntityAgent byEntity, ItemSlot slot, Vec3d hitPosition, EnumInteractMode mode, ref EnumHandling handled)
     {
-        if (!Commands.FSWildsBehavior.CanRideCompanion(entity, byEntity))
+        if (!FSWildsBehavior.CanRideCompanion(entity, byEntity))
         {
             // Stops later behaviours from handling the interaction when this entity may not be
             // ridden.
@@ -83,7 +83,7 @@ public class DirewolfRideable : EntityBehaviorRideable
     public override WorldInteraction[] GetInteractionHelp(IClientWorldAccessor world, EntitySelection selection, IClientPlayer player, ref EnumHandling handled)
     {
         if (!IsDriverSelection(selection.SelectionBoxIndex) ||
-            !Commands.FSWildsBehavior.CanRideCompanion(entity, player.Entity) ||
+            !FSWildsBehavior.CanRideCompanion(entity, player.Entity) ||
             Seats.Any(seat => seat.Config.Controllable && seat.Passenger != null))
         {
             return [];

@@ -92,10 +92,10 @@ namespace LorriVel.Commands
                 if (gender == "male" || gender == "female") variantName += "-" + gender;
             }
             if (!string.IsNullOrWhiteSpace(companionName)) nameTag.SetName(companionName);
-            else if (defaultGrowthName || string.IsNullOrWhiteSpace(entity.WatchedAttributes.GetTreeAttribute("nametag")?.GetString("name")) ||
+            else if (defaultGrowthName || string.IsNullOrWhiteSpace(nametagName) ||
                      (entity.Code.Domain == "lorrivel" &&
-                      ((entity.Code.Path.StartsWith("griffon-juvenile-tamed-") && entity.WatchedAttributes.GetTreeAttribute("nametag")?.GetString("name") == "Griffon Juvenile") ||
-                       (entity.Code.Path.StartsWith("griffon-adolescent-tamed-") && entity.WatchedAttributes.GetTreeAttribute("nametag")?.GetString("name") == "Griffon Adolescent"))))
+                      ((entity.Code.Path.StartsWith("griffon-juvenile-tamed-") && nametagName == "Griffon Juvenile") ||
+                       (entity.Code.Path.StartsWith("griffon-adolescent-tamed-") && nametagName == "Griffon Adolescent"))))
                 nameTag.SetName(Lang.GetMatching(variantName));
         }
 

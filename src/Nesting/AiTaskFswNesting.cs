@@ -27,8 +27,7 @@ public class AiTaskFswNesting : AiTaskBase {
     public override bool ShouldExecute() {
         // Proceeds only when alive, not swimming and not rider-controlled; an entity without
         // IMountable passes because null is not true.
-        if (entity.Alive && !entity.Swimming && entity.GetInterface<IMountable>()?.IsBeingControlled() != true) { }
-        else return false;
+        if (!entity.Alive || entity.Swimming || entity.GetInterface<IMountable>()?.IsBeingControlled() == true) return false;
         reproduction = entity.GetBehavior<EntityBehaviorFswReproduction>();
         if (reproduction == null || entity.World.ElapsedMilliseconds < nextSearchMs) return false;
         // The 3 s throttle is set before the config check, so a missing config or missing assets
@@ -79,8 +78,7 @@ public class AiTaskFswNesting : AiTaskBase {
 
     public override bool ContinueExecute(float dt) {
         if (failed) { if (work == Work.Build) buildRetryMs = entity.World.ElapsedMilliseconds + 30000; return false; }
-        if (entity.Alive && !entity.Swimming && entity.GetInterface<IMountable>()?.IsBeingControlled() != true) { }
-        else return false;
+        if (!entity.Alive || entity.Swimming || entity.GetInterface<IMountable>()?.IsBeingControlled() == true) return false;
         entity.GetBehavior<BehaviorFlight>()?.HoldGroundForNesting();
         if (!entity.OnGround) return false;
         if (work != Work.GroundLay) {
