@@ -1,13 +1,3 @@
-using HarmonyLib;
-using ProtoBuf;
-using System.Reflection.Emit;
-using Vintagestory.API.Client;
-using Vintagestory.API.Common;
-using Vintagestory.API.Common.Entities;
-using Vintagestory.API.MathTools;
-using Vintagestory.API.Server;
-using Vintagestory.GameContent;
-
 namespace LorriVel.Flight;
 
 /// <summary>
